@@ -136,7 +136,7 @@ class DumpXlsx {
 						var cols = new List<string>();
 						int sumColumn = 0;
 						foreach (var cell in r.CellsUsed()) {
-							string value = cell.ValueCached;
+							string value = cell.CachedValue as string;
 							if (value == null) {
 								value = cell.GetString();
 							}
