@@ -89,4 +89,81 @@ public class DumpXlsxTest : IDisposable {
 		Run(out _, out _, "book.xlsx");
 		Assert.Equal(new[] { ",120", ",999,121" }, Dumped("out/book/Sheet.txt"));
 	}
+
+	//----------------------------------------------------------------
+	// -a0 … -a4, -a: the address after each value, but after 0 or an empty value
+	//----------------------------------------------------------------
+	[Theory]
+	[InlineData("-a0", "0,x,,y")]
+	[InlineData("-a1", "0,x \"B2\",,y \"D2\"")]
+	[InlineData("-a2", "0,x \"'Sheet'!B2\",,y \"'Sheet'!D2\"")]
+	[InlineData("-a3", "0,x \"'[book.xlsx]Sheet'!B2\",,y \"'[book.xlsx]Sheet'!D2\"")]
+	[InlineData("-a", "0,x \"'sub\\[book.xlsx]Sheet'!B2\",,y \"'sub\\[book.xlsx]Sheet'!D2\"")]
+	public void AddsTheAddress(string option, string expected) {
+		MakeBook("sub/book.xlsx", s => {
+			s.Cell("A2").Value = 0;
+			s.Cell("B2").Value = "x";
+			s.Cell("C2").Value = " ";
+			s.Cell("D2").Value = "y";
+		});
+		Run(out _, out _, option, "sub/book.xlsx");
+		Assert.Equal(new[] { expected }, Dumped("out/book/Sheet.txt"));
+	}
+
+	//----------------------------------------------------------------
+	// -c: a cell starting with # or // ends its row
+	//----------------------------------------------------------------
+	[Theory]
+	[InlineData(new[] { "-c", "book.xlsx" }, new[] { "a" })]
+	[InlineData(new[] { "book.xlsx" }, new[] { "a,#b,c", "//d,e" })]
+	public void LineComments(string[] args, string[] expected) {
+		MakeBook("book.xlsx", s => {
+			s.Cell("A1").Value = "a";
+			s.Cell("B1").Value = "#b";
+			s.Cell("C1").Value = "c";
+			s.Cell("A2").Value = "//d";
+			s.Cell("B2").Value = "e";
+		});
+		Run(out _, out _, args);
+		Assert.Equal(expected, Dumped("out/book/Sheet.txt"));
+	}
+
+	//----------------------------------------------------------------
+	// -o<folder>
+	//----------------------------------------------------------------
+	[Fact]
+	public void WritesToTheOutputFolder() {
+		MakeBook("book.xlsx", s => s.Cell("A1").Value = "a");
+		Run(out int exitCode, out _, "-oresult", "book.xlsx");
+		Assert.Equal(0, exitCode);
+		Assert.Equal(new[] { "a" }, Dumped("result/book/Sheet.txt"));
+		Assert.False(Directory.Exists(Path.Combine(dir, "out")));
+	}
+
+	//----------------------------------------------------------------
+	// Usage and errors
+	//----------------------------------------------------------------
+	[Theory]
+	[InlineData()]
+	[InlineData("-x", "book.xlsx")]
+	[InlineData("-a5", "book.xlsx")]
+	[InlineData("-o", "book.xlsx")]
+	public void BadArgumentsPrintTheUsage(params string[] args) {
+		Run(out int exitCode, out string stderr, args);
+		Assert.Equal(1, exitCode);
+		Assert.Contains("USAGE:", stderr);
+	}
+
+	[Fact]
+	public void ErrorsPrintTheirMessage() {
+		Run(out int exitCode, out string stderr, "none.xlsx");
+		Assert.Equal(1, exitCode);
+		Assert.Equal("none.xlsxが開けません。", stderr.Trim());
+
+		MakeBook("book.xlsx", s => s.Cell("A1").Value = "a");
+		File.WriteAllText(Path.Combine(dir, "file"), "");
+		Run(out exitCode, out stderr, "-ofile", "book.xlsx");
+		Assert.Equal(1, exitCode);
+		Assert.Equal(Path.Combine("file", "book") + "フォルダが作成出来ません。", stderr.Trim());
+	}
 }
