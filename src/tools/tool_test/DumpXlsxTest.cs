@@ -147,6 +147,7 @@ public class DumpXlsxTest : IDisposable {
 	[InlineData()]
 	[InlineData("-x", "book.xlsx")]
 	[InlineData("-a5", "book.xlsx")]
+	[InlineData("-cx", "book.xlsx")]
 	[InlineData("-o", "book.xlsx")]
 	public void BadArgumentsPrintTheUsage(params string[] args) {
 		Run(out int exitCode, out string stderr, args);
