@@ -91,7 +91,7 @@ public class DumpXlsxTest : IDisposable {
 	}
 
 	//----------------------------------------------------------------
-	// -a0 … -a4, -a: the address after each value, but after 0 or an empty value
+	// -a0 … -a4, -a: the address after each value, but not after 0 or an empty value
 	//----------------------------------------------------------------
 	[Theory]
 	[InlineData("-a0", "0,x,,y")]
