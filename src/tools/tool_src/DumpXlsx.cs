@@ -134,7 +134,7 @@ class DumpXlsx {
 				using (w) {
 					foreach (var r in sheet.RowsUsed(false)) {
 						var cols = new List<string>();
-						int sumColumn = 0;
+						int lastColumn = 0;
 						foreach (var cell in r.CellsUsed()) {
 							string value = cell.CachedValue as string;
 							if (value == null) {
@@ -151,10 +151,10 @@ class DumpXlsx {
 							}
 							var addr = cell.Address;
 							int column = addr.ColumnNumber;
-							if (sumColumn >= column) {
+							if (lastColumn >= column) {
 								throw new ApplicationException();
 							}
-							while (++sumColumn < column) {
+							while (++lastColumn < column) {
 								cols.Add("");
 							}
 							StringBuilder s = new StringBuilder();
